@@ -1,0 +1,64 @@
+using Melmedex.Addins.Infrastructure.StaticHelpers;
+using Melmedex.Core.Commands;
+using Melmedex.Core.DataModel;
+using Melmedex.Core.DataModel.ProjectSystem;
+using Melmedex.Core.Locale;
+using Melmedex.Simulation.Core;
+using Melmedex.Simulation.Core.Commands;
+using Melmedex.Simulation.GUI.Common.Utilities;
+using Melmedex.UI;
+using Melmedex.UI.Attributes;
+using Melmedex.UI.Interfaces;
+using Melmedex.ProjectSchematic.Commands;
+using Melmedex.ProjectSchematic.Queries;
+
+namespace Melmedex.Simulation.GUI
+{
+    /// <summary>
+    /// Represents the implementation of the edit results command.
+    /// </summary>
+    [GuiOperation("Edit...", ImageName = "mechanical", AllowNestedOperations = true)]
+    [ContextMenuEntry(Priority = 4.7f, IsDefault = true)]
+    [Visibility(AttributeOptions.GuiToolbar | AttributeOptions.RightClickContextMenu)]
+    public class EditResult : EditResultBase
+    {
+        /// <summary>
+        /// Status text shown while the editor starts for a results container.
+        /// </summary>
+        protected override string GetStatusbarMessage()
+        {
+            //"Starting Mechanical..."
+            return Message.Format("Starting Mechanical...");
+        }
+
+        protected override void InvokeCommand(GuiOperationContext context, DataContainerReference containerReference)
+        {
+            // The boolean flags are passed unchanged to the core EditResult command.
+            Melmedex.Simulation.Core.Commands.EditResult.InvokeAndWait(context.CommandContext, containerReference, true, false, false, false);
+        }
+
+        /// <summary>
+        /// The checks run in order: with no result container selected the item is hidden, otherwise
+        /// it is disabled when editing is not allowed or normal-mode edit is refused.
+        /// </summary>
+        protected override void UpdateGuiInformation(GuiInformationContext guiInformation)
+        {
+            if (!ReadOnlyModeHelpers.IsResultContainerSelected(guiInformation))
+            {
+                guiInformation.Visible = false;
+                return;
+            }
+
+            if (!ReadOnlyModeHelpers.IsEditingAllowedForResult(guiInformation))
+            {
+                guiInformation.Enabled = false;
+                return;
+            }
+
+            if (!ReadOnlyModeHelpers.AllowEditInNormalModeForResult(guiInformation))
+            {
+                guiInformation.Enabled = false;
+            }
+        }
+    }
+}

@@ -6,32 +6,23 @@ using Melmedex.UI.Attributes;
 using Melmedex.Core.Commands;
 using Melmedex.Core.Events;
 using Melmedex.Utilities;
-using Melmedex.Utilities.Diagnostics;
 using Melmedex.Utilities.Registry;
 using Melmedex.UI.Toolkit;
-using RegistryAction = Melmedex.Utilities.Registry.RegistryAction;
 using Melmedex.UI.Views;
 using Melmedex.Core.DataModel;
-using Melmedex.Core.DataModel.Commands.Queries;
-using Melmedex.Core.Data.Commands.Queries;
 using Melmedex.Core.DataModel.ProjectSystem;
 using Melmedex.Core.DataModel.DataObjects;
 using Melmedex.Core.Locale;
 using Melmedex.ProjectSchematic;
 using Melmedex.Addins.Infrastructure.Events;
-using Melmedex.Core.DataModel.Properties;
-using Melmedex.Core.Commands.Queries;
 using Melmedex.Simulation.Core;
 using Melmedex.Simulation.Core.Commands;
 using Melmedex.Simulation.Core.DataModel;
-using Melmedex.Simulation.Core.DataModel.DataObjects;
 using Melmedex.Simulation.Core.DataModel.StringConstants;
 
-using Melmedex.Simulation.Core.DataModel.Solution.Layer.Solvers;
 
 using Melmedex.UI;
 
-using Melmedex.Core.Data.Commands.Operators;
 using Melmedex.Addins.Infrastructure.StaticHelpers;
 
 using Melmedex.UI.Interfaces;

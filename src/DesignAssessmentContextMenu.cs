@@ -5,13 +5,11 @@ using Melmedex.Core.Commands;
 using Melmedex.Core.Commands.Standard;
 using Melmedex.Core.DataModel.DataObjects;
 using Melmedex.Core.DataModel.ProjectSystem;
-using Melmedex.Core.DataModel.Standard;
 using Melmedex.Core.FileManagement;
 using Melmedex.Core.Locale;
 using Melmedex.Simulation.Core;
 using Melmedex.Simulation.Core.DataModel;
 using Melmedex.Simulation.Core.DataModel.Setup;
-using Melmedex.Simulation.Core.DataModel.SimulationEntities;
 using Melmedex.Simulation.Core.DataModel.StringConstants;
 using Melmedex.Simulation.GUI;
 using Melmedex.UI;
@@ -137,6 +135,7 @@ namespace Melmedex.Simulation.GUI
                             {
                                 memberNav.MoveToNext();
                                 memberNav.MoveToFirstChild();
+                                continue;
                             }
                             break;
 

@@ -8,7 +8,7 @@ using Melmedex.Simulation.Core.DataModel;
 using Melmedex.Simulation.Core.DataModel.StringConstants;
 using Melmedex.UI;
 using Melmedex.UI.Toolkit;
-using Melmedex.UI.Views.DataReferenceTableModel;
+using static Melmedex.UI.Views.DataReferenceTableModel;
 using Melmedex.Addins.Infrastructure.StaticHelpers;
 using Melmedex.Core.Commands.Standard;
 

@@ -28,7 +28,7 @@ public class EditEnhancedModelInReadOnlyMode : EditModelBase
     {
         // Same call shape as the other read-only editors; the boolean flags are kept identical
         // across them.
-        EditEnhancedModel.InvokeAndWait(context.CommandContext, dcr, true, false, true);
+        Melmedex.Simulation.Core.Commands.EditEnhancedModel.InvokeAndWait(context.CommandContext, dcr, true, false, true);
     }
 
     protected override void UpdateGuiInformation(GuiInformationContext guiInformation)

@@ -25,7 +25,7 @@ public class EditModelInReadOnlyMode : EditModelBase
 
     protected override void InvokeCommand(GuiOperationContext context, Melmedex.Core.DataModel.ProjectSystem.DataContainerReference dcr)
     {
-        EditModel.InvokeAndWait(context.CommandContext, dcr, true, false, true);
+        Melmedex.Simulation.Core.Commands.EditModel.InvokeAndWait(context.CommandContext, dcr, true, false, true);
     }
 
     protected override void UpdateGuiInformation(GuiInformationContext guiInformation)

@@ -23,7 +23,7 @@ public class EditResultInReadOnlyMode : EditResultBase, IGuiOperation
     {
         // EditResult takes one more trailing flag than the other editors; it is passed as false
         // here.
-        EditResult.InvokeAndWait(context.CommandContext, containerReference, true, false, true, false);
+        Melmedex.Simulation.Core.Commands.EditResult.InvokeAndWait(context.CommandContext, containerReference, true, false, true, false);
     }
 
     protected override void UpdateGuiInformation(GuiInformationContext guiInformation)

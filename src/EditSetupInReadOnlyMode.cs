@@ -20,7 +20,7 @@ public class EditSetupInReadOnlyMode : EditSetupBase
 
     protected override void InvokeCommand(GuiOperationContext context, Melmedex.Core.DataModel.ProjectSystem.DataContainerReference containerReference)
     {
-        EditSetup.InvokeAndWait(context.CommandContext, containerReference, true, false, true);
+        Melmedex.Simulation.Core.Commands.EditSetup.InvokeAndWait(context.CommandContext, containerReference, true, false, true);
     }
 
     protected override void UpdateGuiInformation(GuiInformationContext guiInformation)

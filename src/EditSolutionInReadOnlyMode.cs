@@ -21,7 +21,7 @@ public class EditSolutionInReadOnlyMode : EditSolutionBase
     protected override void InvokeCommand(GuiOperationContext context, Melmedex.Core.DataModel.ProjectSystem.DataContainerReference containerReference)
     {
         // Same flag pattern as the setup and model editors.
-        EditSolution.InvokeAndWait(context.CommandContext, containerReference, true, false, true);
+        Melmedex.Simulation.Core.Commands.EditSolution.InvokeAndWait(context.CommandContext, containerReference, true, false, true);
     }
 
     protected override void UpdateGuiInformation(GuiInformationContext guiInformation)

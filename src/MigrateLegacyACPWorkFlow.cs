@@ -8,7 +8,6 @@ using Melmedex.UI.Attributes;
 using Melmedex.UI.Interfaces;
 using Melmedex.Core.DataModel.DataObjects;
 using Melmedex.Core.DataModel.ProjectSystem;
-using Melmedex.Core.DataModel.Standard;
 using Melmedex.Core.Locale;
 using Melmedex.Core.Commands.Standard;
 using Melmedex.ParameterManager.Queries;

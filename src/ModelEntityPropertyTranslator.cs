@@ -1,10 +1,9 @@
 using Melmedex.Addins.Infrastructure.StaticHelpers;
-using Melmedex.ParameterManager.Data.Queries;
 using Melmedex.UI.Views;
 using System.Linq;
 using Melmedex.Simulation.Core;
 using Melmedex.Simulation.Core.DataModel;
-using Melmedex.UI.Views.DataReferenceTableModel;
+using static Melmedex.UI.Views.DataReferenceTableModel;
 using Melmedex.Core.Commands;
 using Melmedex.Core.DataModel.ProjectSystem;
 using Melmedex.UI;

@@ -8,7 +8,6 @@ using Melmedex.Simulation.Core;
 using Melmedex.Simulation.Core.Commands;
 using Melmedex.Simulation.Core.DataModel;
 using Melmedex.Simulation.Core.DataModel.Setup;
-using Melmedex.Simulation.Core.DataModel.SimulationEntities;
 using Melmedex.Addins.Infrastructure.StaticHelpers;
 using Melmedex.UI;
 using Melmedex.UI.Attributes;

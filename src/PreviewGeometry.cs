@@ -115,11 +115,11 @@ namespace Melmedex.Simulation.GUI
                 {
                     if (dcr.Type == "Melmedex.Simulation.Core.Addin:SimulationModel")
                     {
-                        EditModel.InvokeAndWait(context.CommandContext, dcr, true, false);
+                        Melmedex.Simulation.Core.Commands.EditModel.InvokeAndWait(context.CommandContext, dcr, true, false);
                     }
                     else if (dcr.Type == "Melmedex.Simulation.Core.Addin:SimulationEnhancedModel")
                     {
-                        EditEnhancedModel.InvokeAndWait(context.CommandContext, dcr, true, false);
+                        Melmedex.Simulation.Core.Commands.EditEnhancedModel.InvokeAndWait(context.CommandContext, dcr, true, false);
                     }
                 }
             }

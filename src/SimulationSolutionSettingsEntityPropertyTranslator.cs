@@ -6,10 +6,10 @@ using Melmedex.Core;
 using Melmedex.Core.Commands;
 using Melmedex.Core.DataModel;
 using Melmedex.Core.DataSpecs;
-using Melmedex.Simulation.Core.Addin;
+using static Melmedex.Simulation.Core.Addin;
 using Melmedex.Simulation.Core.DataModel.StringConstants;
 using Melmedex.UI;
-using Melmedex.UI.Views.DataReferenceTableModel;
+using static Melmedex.UI.Views.DataReferenceTableModel;
 using Melmedex.Utilities;
 
 namespace Melmedex.Simulation.GUI

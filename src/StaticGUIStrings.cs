@@ -7,6 +7,6 @@ namespace Melmedex.Simulation.GUI
     {
         internal static string sc_SelectionFilterImportExternalLoadFiles = "All files (*.*)|*.*";
         internal static string sc_SelectionFilterDesignAssessmentDefinitionFiles = "Definition Files (*.xml)|*.xml";
-
+        internal static string sc_RegistryImportExternalLoadKey = "ImportExternalLoad";
     }
 }

@@ -1,7 +1,6 @@
 using Melmedex.Core.Commands;
 using Melmedex.Core.DataModel.ProjectSystem;
 using Melmedex.Core.Locale;
-using Melmedex.Core.ProgressMonitoring;
 using Melmedex.Simulation.Core;
 using Melmedex.UI;
 using Melmedex.UI.Interfaces;

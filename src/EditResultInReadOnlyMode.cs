@@ -4,7 +4,7 @@ using Melmedex.Simulation.Core.Commands;
 
 namespace Melmedex.Simulation.GUI;
 
-[GuiOperation("Edit in Read-Only Mode..",
+[GuiOperation("Edit in Read-Only Mode...",
         AllowNestedOperations = true, ImageName = "mechanical")]
 [ContextMenuEntry(Priority = 14.7f, IsDefault = true)]
 [Visibility(AttributeOptions.Visible | AttributeOptions.InWindow | AttributeOptions.Documents)]

@@ -103,7 +103,7 @@ namespace Melmedex.ProjectSchematic.Commands
             if (c.FailRefresh)
             {
                 string reason = "The refresh of " + c.Name + " failed.";
-                throw new CommandFailedException("Refresh failed", new CommandFailedException(reason,
+                throw new CommandFailedException(reason, new CommandFailedException(reason,
                     new RefreshFailedException(reason, new UserReadableFailureException(reason))));
             }
             Workbench.Log("RefreshComponent", c.Ref);

@@ -257,7 +257,7 @@ namespace Melmedex.Simulation.Core.Commands
         internal static void Start(string command, DataContainerReference container, bool showUI, bool hidden, bool readOnly)
         {
             Workbench.SystemOf(container).Editor.Start(showUI, hidden, readOnly);
-            Workbench.Log(command, container, showUI && !hidden ? "with UI" : "without UI", hidden ? "hidden" : "", readOnly ? "read-only" : "");
+            Workbench.Log(command, container, hidden ? "hidden" : showUI ? "with UI" : "without UI", readOnly ? "read-only" : "");
         }
     }
 

@@ -22,7 +22,7 @@ namespace Melmedex.Example
   system <name> <analysis> <physics> <solver> [enhanced] [assembly]   add a system
   link <from> <to>             the solution of <from> feeds the setup of <to>
   share <from> <to>            the geometry and model of <to> are shared from <from>
-  select <system> [cell]       select a system or one of its cells (Geometry, Model, EnhancedModel, Setup, Solution, Results)
+  select [system [cell]]       select a system, one of its cells (Geometry, Model, EnhancedModel, Setup, Solution, Results) or nothing
   menu                         show the context menu of the selection
   run <name>                   run an operation by class name, or a menu entry by its name
   props                        show the property rows of the selected cell
@@ -110,8 +110,8 @@ namespace Melmedex.Example
                     Workbench.Share(a[0], a[1]);
                     break;
                 case "select":
-                    Workbench.Select(a[0], a.Length > 1 ? a[1] : null);
-                    output.WriteLine("selected " + Rest(0));
+                    Workbench.Select(a.Length > 0 ? a[0] : null, a.Length > 1 ? a[1] : null);
+                    output.WriteLine(a.Length > 0 ? "selected " + Rest(0) : "selected nothing");
                     break;
                 case "menu":
                     output.WriteLine("context menu:");
@@ -170,7 +170,9 @@ namespace Melmedex.Example
                     break;
                 case "icon":
                     var info = new GuiInformationContext(Workbench.SchematicView, Workbench.Context);
-                    output.WriteLine("icon: " + Simulation.GUI.Addin.GetSystemIcon(info) + ", analysis type: " + Simulation.GUI.Addin.GetAnalysisType(info));
+                    output.WriteLine("analysis type: \"" + Simulation.GUI.Addin.GetAnalysisType(info) + "\"");
+                    if (Workbench.SchematicView.GetSelection<object>().Count > 0)
+                        output.WriteLine("icon: \"" + Simulation.GUI.Addin.GetSystemIcon(info) + "\"");
                     break;
                 case "journal":
                     foreach (var entry in Workbench.Journal)

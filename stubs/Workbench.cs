@@ -298,21 +298,24 @@ namespace Melmedex.Host
 
         // ----- UI -----
 
-        /// <summary>Selects a system, or one of its cells, in the schematic and raises the selection events.</summary>
+        /// <summary>Selects a system, one of its cells, or nothing (null) in the schematic and raises the selection events.</summary>
         public static void Select(string system, string cell = null)
         {
-            var sys = System(system);
             var selection = SchematicView.Selection;
             selection.Clear();
-            if (cell == null)
-                selection.Add(sys.Ref);
-            else
+            if (system != null)
             {
-                var c = Cell(system, cell);
-                selection.Add(c.Component);
-                selection.Add(c.Ref);
+                var sys = System(system);
+                if (cell == null)
+                    selection.Add(sys.Ref);
+                else
+                {
+                    var c = Cell(system, cell);
+                    selection.Add(c.Component);
+                    selection.Add(c.Ref);
+                }
+                selection.Add(new ComponentSelection(sys));
             }
-            selection.Add(new ComponentSelection(sys));
             var e = new UISelectionEvent(SchematicView);
             FrameworkEvents.Instance.UIEvents.Raise(nameof(UIEventSource.SelectionChanged), e);
             UIManager.Instance.EventManager.Publish(e);

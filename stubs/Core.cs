@@ -197,7 +197,6 @@ namespace Melmedex.Core.Messaging
     public enum MessageType
     {
         Information,
-        Warning,
         Error
     }
 }

@@ -18,7 +18,6 @@ namespace Melmedex.ProjectSchematic
     {
         UpToDate,
         RefreshRequired,
-        UpdateRequired,
         ParameterSendNeeded,
         Updating,
         UpstreamPending,

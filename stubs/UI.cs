@@ -86,7 +86,6 @@ namespace Melmedex.UI.Attributes
     [Flags]
     public enum AttributeOptions
     {
-        None = 0,
         Visible = 1 << 0,
         InWindow = 1 << 1,
         Documents = 1 << 2,
@@ -169,15 +168,12 @@ namespace Melmedex.UI.Toolkit
 
     public enum MessageBoxType
     {
-        Information,
         Question,
-        Warning,
-        Error
+        Warning
     }
 
     public enum MessageBoxButtons
     {
-        OK,
         OKCancel,
         YesNo
     }
@@ -374,8 +370,7 @@ namespace Melmedex.UI
 
     public enum MenuEntityType
     {
-        Operation,
-        Separator
+        Operation
     }
 
     /// <summary>Holds the entries added to the context menu while it is being shown.</summary>

@@ -108,28 +108,19 @@ namespace Melmedex.Addins.Infrastructure.StaticHelpers
 
         public DataReference GetEntity(DataContainerReference container, string type)
         {
-            return Upstream(Workbench.Of(container), true).SelectMany(c => c.Entities).FirstOrDefault(e => e.Type == type);
+            return Workbench.Of(container).Upstream(true).SelectMany(c => c.Entities).FirstOrDefault(e => e.Type == type);
         }
 
         public DataContainerReference GetSourceContainer(DataContainerReference container, string type, bool includeSelf)
         {
-            return Upstream(Workbench.Of(container), includeSelf).FirstOrDefault(c => c.Ref.Type == type)?.Ref;
+            return Workbench.Of(container).Upstream(includeSelf).FirstOrDefault(c => c.Ref.Type == type)?.Ref;
         }
 
         /// <summary>The type of the setup entity that the container's setup holds.</summary>
         public string GetSimulationSetupEntityType(DataContainerReference container)
         {
-            var setup = Upstream(Workbench.Of(container), true).FirstOrDefault(c => c.Ref.Type == Workbench.SimulationPrefix + "SimulationSetup");
+            var setup = Workbench.Of(container).Upstream(true).FirstOrDefault(c => c.Ref.Type == Workbench.SimulationPrefix + "SimulationSetup");
             return setup?.Entities.First().Type;
-        }
-
-        internal static IEnumerable<Container> Upstream(Container c, bool includeSelf)
-        {
-            if (includeSelf)
-                yield return c;
-            foreach (var s in c.Sources)
-                foreach (var u in Upstream(s.Value, true))
-                    yield return u;
         }
     }
 
@@ -141,7 +132,7 @@ namespace Melmedex.Addins.Infrastructure.StaticHelpers
         public static bool IsAnyUpstreamContainerRefreshRequired(IQueryContext context, List<DataContainerReference> containers, DataContainerReference target)
         {
             var t = Workbench.Of(target);
-            return containers.Select(Workbench.Of).Any(c => (c == t || c.IsUpstreamOf(t))
+            return containers.Select(Workbench.Of).Any(c => t.Upstream(true).Contains(c)
                 && (c.State == State.RefreshRequired || c.State == State.ParameterSendNeeded));
         }
     }
@@ -171,7 +162,7 @@ namespace Melmedex.Addins.Infrastructure.StaticHelpers
     {
         /// <summary>The containers upstream of this one that are not up to date.</summary>
         public static List<DataContainerReference> GetModifiedUpstreamContainers(IQueryContext context, DataContainerReference container)
-            => DataSourceHelper.Upstream(Workbench.Of(container), false).Where(c => c.State != State.UpToDate).Select(c => c.Ref).Distinct().ToList();
+            => Workbench.Of(container).Upstream(false).Where(c => c.State != State.UpToDate).Select(c => c.Ref).Distinct().ToList();
 
         public static IEnumerable<DataReference> GetDataReferencesByType(IQueryContext context, DataContainerReference container, string type)
             => context.Project.GetDataReferencesByType(container, type);

@@ -84,7 +84,7 @@ namespace Melmedex.ProjectSchematic.Commands
     {
         public static void InvokeAndWait(IProtectedContext context, DataReference component, bool force, object options)
         {
-            var c = Workbench.Of((DataContainerReference)component.Properties["DataContainer"]);
+            var c = Workbench.OfComponent(component);
             Workbench.Log("UpdateComponent", c.Ref);
             c.State = State.UpToDate;
         }
@@ -98,7 +98,7 @@ namespace Melmedex.ProjectSchematic.Commands
     {
         public static void InvokeAndWait(IProtectedContext context, DataReference component)
         {
-            var c = Workbench.Of((DataContainerReference)component.Properties["DataContainer"]);
+            var c = Workbench.OfComponent(component);
             if (c.FailRefresh)
             {
                 string reason = "The refresh of " + c.Name + " failed.";
@@ -115,7 +115,7 @@ namespace Melmedex.ProjectSchematic.Commands
     {
         public static void InvokeAndWait(DataReference component)
         {
-            var c = Workbench.Of((DataContainerReference)component.Properties["DataContainer"]);
+            var c = Workbench.OfComponent(component);
             Workbench.Log("ResetComponent", c.Ref);
             c.State = State.UpToDate;
         }
@@ -135,8 +135,8 @@ namespace Melmedex.ProjectSchematic.Commands
     {
         public static void InvokeAndWait(IProtectedContext context, ProgressMonitor monitor, DataReference source, DataReference target)
         {
-            var from = Workbench.Of((DataContainerReference)source.Properties["DataContainer"]);
-            var to = Workbench.Of((DataContainerReference)target.Properties["DataContainer"]);
+            var from = Workbench.OfComponent(source);
+            var to = Workbench.OfComponent(target);
             to.Sources.Add(new KeyValuePair<string, Container>(from.Cell + "Data", from));
         }
     }
@@ -153,7 +153,7 @@ namespace Melmedex.ProjectSchematic.Queries
     public static class IsComponentPendingQuery
     {
         public static bool InvokeAndWait(IQueryContext context, DataReference component)
-            => Workbench.Of((DataContainerReference)component.Properties["DataContainer"]).Pending;
+            => Workbench.OfComponent(component).Pending;
     }
 
     public static class GetComponentsForContainerQuery

@@ -45,10 +45,14 @@ namespace Melmedex.Host
 
         public string Name => Ref.Name;
 
-        /// <summary>True when this container feeds <paramref name="target"/>, directly or further up.</summary>
-        public bool IsUpstreamOf(Container target)
+        /// <summary>The containers that feed this one, directly or further up, nearest source first.</summary>
+        public IEnumerable<Container> Upstream(bool includeSelf)
         {
-            return target.Sources.Any(s => s.Value == this || IsUpstreamOf(s.Value));
+            if (includeSelf)
+                yield return this;
+            foreach (var s in Sources)
+                foreach (var u in s.Value.Upstream(true))
+                    yield return u;
         }
     }
 
@@ -185,6 +189,8 @@ namespace Melmedex.Host
         internal static Container Of(DataContainerReference dcr) => dcr?.Data;
 
         internal static SystemInfo SystemOf(DataContainerReference dcr) => dcr?.Data?.System;
+
+        internal static Container OfComponent(DataReference component) => Of((DataContainerReference)component.Properties["DataContainer"]);
 
         // ----- building the project -----
 

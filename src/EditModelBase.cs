@@ -120,48 +120,48 @@ namespace Melmedex.Simulation.GUI
 
                         // The core model is refreshed before the enhanced model so that the
                         // enhanced model gets up-to-date data from it.
-                        if (core_dcr != dcr)
+                        try
                         {
-                            var components = GetComponentsForContainerQuery.InvokeAndWait(context.CommandContext, core_dcr, false);
-                            if (components.Count > 0)
+                            if (core_dcr != dcr)
                             {
-                                RefreshComponentCommand.InvokeAndWait(context.CommandContext, components[0]);
+                                var components = GetComponentsForContainerQuery.InvokeAndWait(context.CommandContext, core_dcr, false);
+                                if (components.Count > 0)
+                                {
+                                    RefreshComponentCommand.InvokeAndWait(context.CommandContext, components[0]);
+                                }
                             }
-                        }
 
-                        var componentsToRefresh = GetComponentsForContainerQuery.InvokeAndWait(context.CommandContext, dcr, false);
-                        if (componentsToRefresh.Count > 0)
-                        {
+                            var componentsToRefresh = GetComponentsForContainerQuery.InvokeAndWait(context.CommandContext, dcr, false);
                             // Only the first component of the container is refreshed; an empty
                             // list skips the refresh.
-                            try
+                            if (componentsToRefresh.Count > 0)
                             {
                                 RefreshComponentCommand.InvokeAndWait(context.CommandContext, componentsToRefresh[0]);              
                             }
-                            catch (CommandFailedException ex)
+                        }
+                        catch (CommandFailedException ex)
+                        {
+                            // On a refresh failure the editor is closed before rethrowing, so
+                            // it is not left open on stale data.
+                            foreach (Exception inner in ex.InnerExceptions)
                             {
-                                // On a refresh failure the editor is closed before rethrowing, so
-                                // it is not left open on stale data.
-                                foreach (Exception inner in ex.InnerExceptions)
+                                if (inner.InnerException is RefreshFailedException)
                                 {
-                                    if (inner.InnerException is RefreshFailedException)
+                                    using (context.CommandContext.DisableRecording())
                                     {
-                                        using (context.CommandContext.DisableRecording())
+                                        ExitSimulationEditor.InvokeAndWait(context.CommandContext, dcr, false);
+                                        // publish the message if the inner-inner-exception is a user facing one.
+                                        if (inner.InnerException.InnerException is UserReadableFailureException)
                                         {
-                                            ExitSimulationEditor.InvokeAndWait(context.CommandContext, dcr, false);
-                                            // publish the message if the inner-inner-exception is a user facing one.
-                                            if (inner.InnerException.InnerException is UserReadableFailureException)
-                                            {
-                                                ErrorHelper.PublishErrorMessage(inner.InnerException.Message, null, null, core_dcr);
-                                            }
-                                            throw;
+                                            ErrorHelper.PublishErrorMessage(inner.InnerException.Message, null, null, core_dcr);
                                         }
+                                        throw;
                                     }
                                 }
-                                // Failures other than a refresh failure are rethrown without
-                                // closing the editor.
-                                throw;                              
                             }
+                            // Failures other than a refresh failure are rethrown without
+                            // closing the editor.
+                            throw;                              
                         }
                     }
 

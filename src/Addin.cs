@@ -627,6 +627,11 @@ namespace Melmedex.Simulation.GUI
             try
             {
                 AddinTracing.WriteLineIf(AddinTracing.MessageTracing.Info, "Melmedex.Simulation.GUI: Unload Started");
+                Melmedex.Addins.Infrastructure.Events.FrameworkEvents frameworkEvents = Melmedex.Addins.Infrastructure.Events.FrameworkEvents.Instance;
+                frameworkEvents.UIEvents.ViewCoordinateMapChanged -= UIEvents_ViewCoordinateMapChanged;
+                frameworkEvents.UIEvents.SelectionChanged -= UIEvents_SelectionChanged;
+                frameworkEvents.UIEvents.ContextMenuShown -= UIEvents_ContextMenuShown;
+                _coreAddinEvtHandler.StopWatchingFrameworkEvents();
                 // Unsubscribe from the EventManager.FrameworkInstance
                 EventManager.FrameworkInstance.Unsubscribe(_coreAddinEvtHandler);
                 AddinTracing.WriteLineIf(AddinTracing.MessageTracing.Info, "Melmedex.Simulation.GUI: Unload Finished");

@@ -32,6 +32,16 @@ namespace Melmedex.Simulation.GUI
 		}
 
 		/// <summary>
+		/// Removes the handlers added in the constructor, so an unloaded add-in no longer runs them.
+		/// </summary>
+		internal void StopWatchingFrameworkEvents()
+		{
+			FrameworkEvents instance = FrameworkEvents.Instance;
+			instance.ContainerDeleted -= new EventHandler<FrameworkEventArgs>(this.frameworkEvents_ContainerDeleted);
+			instance.EntitiesCreated -= new EventHandler<FrameworkEventArgs>(this.frameworkEvents_EntitiesCreated);
+		}
+
+		/// <summary>
 		/// Applies the default design assessment attribute file when a settings entity is created
 		/// inside a SimulationSetup container whose system is the MELMEDEX / Customizable /
 		/// DesignAssessment combination.

@@ -37,10 +37,10 @@ namespace Melmedex.Simulation.GUI
 			Simulation.Core.Addin.StaticHelper._deletingSolutionCell = true;
 			try
 			{
-				using (new StatusBarMessageHelper(context, this, Message.Format("Deleting solution cell...", new object[0])))
+				using (new StatusBarMessageHelper(context, this, Message.Format("Deleting solution cell...")))
 				{
 					// Cancelling the warning exits before anything is removed.
-					if (MessageBox.Show(UIManager.Instance.MainWindow.Window, Message.Format("This operation will destroy all solution data for this system.", new object[0]), "Melmedex Workbench", MessageBoxType.Warning, MessageBoxButtons.OKCancel) == DialogResult.Cancel)
+					if (MessageBox.Show(UIManager.Instance.MainWindow.Window, Message.Format("This operation will destroy all solution data for this system."), "Melmedex Workbench", MessageBoxType.Warning, MessageBoxButtons.OKCancel) == DialogResult.Cancel)
 					{
 						return;
 					}
@@ -52,20 +52,16 @@ namespace Melmedex.Simulation.GUI
 					// Throws while the mechanical editor is busy with this solution, before any
 					// component is touched.
 					Simulation.Core.Addin.ThrowBusyExceptionIfMechanicalEditorBusy(context.CommandContext, solutionDataContainer);
-					ReadOnlyCollection<DataContainerReference> containersByType = context.CommandContext.Project.GetContainersByType("Melmedex.Simulation.Core.Addin:SimulationResults");
+					ReadOnlyCollection<DataContainerReference> resultsContainers = context.CommandContext.Project.GetContainersByType("Melmedex.Simulation.Core.Addin:SimulationResults");
 					DataContainerReference resultsContainer = null;
 					DataSourceHelper dataSourceHelper = new DataSourceHelper(context.CommandContext);
-					using (IEnumerator<DataContainerReference> enumerator = containersByType.GetEnumerator())
+					foreach (DataContainerReference container in resultsContainers)
 					{
-						while (enumerator.MoveNext())
+						// If several results containers have this solution as their source,
+						// the last one found is kept.
+						if (dataSourceHelper.GetSourceContainer(container, "Melmedex.Simulation.Core.Addin:SimulationSolution", false).Equals(solutionDataContainer))
 						{
-							DataContainerReference container = enumerator.Current;
-							// If several results containers have this solution as their source,
-							// the last one found is kept.
-							if (dataSourceHelper.GetSourceContainer(container, "Melmedex.Simulation.Core.Addin:SimulationSolution", false).Equals(solutionDataContainer))
-							{
-								resultsContainer = container;
-							}
+							resultsContainer = container;
 						}
 					}
 					UISelection<DataReference> selection = context.View.GetSelection<DataReference>();
@@ -81,9 +77,9 @@ namespace Melmedex.Simulation.GUI
 						}
 					}
 					DataContainerReference staticContainer = context.CommandContext.Project.GetStaticContainer(CreateSchematicCommand.StaticID);
-					IEnumerable<DataReference> dataReferencesByType = ProjectSchematicHelper.GetDataReferencesByType(context.CommandContext, staticContainer, "System");
+					IEnumerable<DataReference> systems = ProjectSchematicHelper.GetDataReferencesByType(context.CommandContext, staticContainer, "System");
 					DataReference parentSystem = null;
-					foreach (DataReference system in dataReferencesByType)
+					foreach (DataReference system in systems)
 					{
 						foreach (DataReference component in DataModelHelper.GetProperty<IEnumerable<DataReference>>(context.CommandContext, system, "Components"))
 						{
@@ -162,7 +158,7 @@ namespace Melmedex.Simulation.GUI
 	{
 		public void Invoke(GuiOperationContext context)
 		{
-			using (new StatusBarMessageHelper(context, this, Message.Format("Duplicating All Analyses...", new object[0])))
+			using (new StatusBarMessageHelper(context, this, Message.Format("Duplicating All Analyses...")))
 			{
 				DataContainerReference modelDataContainer = Addin.GetModelDataContainer(context.View, context.Project);
 				if (modelDataContainer == null)
@@ -172,11 +168,11 @@ namespace Melmedex.Simulation.GUI
 				Simulation.Core.Addin.ThrowBusyExceptionIfMechanicalEditorBusy(context.CommandContext, modelDataContainer);
 				// The temp file has a fixed name in the shared MECH work directory, so each run
 				// overwrites the previous one.
-				string text = Path.Combine(context.Project.FileManager.GetGlobalAddinWorkDirectoryPath("MECH"), "temp.mechdat");
-				Melmedex.Simulation.Core.Commands.Export.InvokeAndWait(context.CommandContext, modelDataContainer, text);
-				ImportLegacyDatabase.InvokeAndWait(context.CommandContext, text, false, null, null);
+				string tempFilePath = Path.Combine(context.Project.FileManager.GetGlobalAddinWorkDirectoryPath("MECH"), "temp.mechdat");
+				Melmedex.Simulation.Core.Commands.Export.InvokeAndWait(context.CommandContext, modelDataContainer, tempFilePath);
+				ImportLegacyDatabase.InvokeAndWait(context.CommandContext, tempFilePath, false, null, null);
 				// The delete runs only after both export and import return normally.
-				File.Delete(text);
+				File.Delete(tempFilePath);
 			}
 		}
 
@@ -185,7 +181,7 @@ namespace Melmedex.Simulation.GUI
 			IQueryContext queryContext = guiInformation.QueryContext;
 			// Without the ShowBetaOptions preference the entry is hidden no matter what the
 			// selection is.
-			if (!DuplicateAllAnalyses.IsBetaKeySelected(queryContext))
+			if (!IsBetaKeySelected(queryContext))
 			{
 				guiInformation.Visible = false;
 				return;
@@ -198,26 +194,26 @@ namespace Melmedex.Simulation.GUI
 				guiInformation.Visible = false;
 				return;
 			}
-			DataObjectContainer dataObjectContainer = queryContext.Project.GetContainerObject(modelDataContainer, StringConstants.SimulationStringConstants.szMagicKey) as DataObjectContainer;
+			DataObjectContainer dataObjectContainer = queryContext.Project.GetContainerObject(modelDataContainer, StringConstants.SimulationStringConstants.szMagicKey);
 			if (dataObjectContainer == null)
 			{
 				guiInformation.Visible = false;
 				return;
 			}
-			SystemTypeObject dataObject = Addin.GetDataObject<SystemTypeObject>(dataObjectContainer);
-			if (dataObject == null)
+			SystemTypeObject systemType = Addin.GetDataObject<SystemTypeObject>(dataObjectContainer);
+			if (systemType == null)
 			{
 				guiInformation.Visible = false;
 				return;
 			}
-			DataReference singleUISelection = guiInformation.View.GetSingleUISelection<DataReference>();
+			DataReference selectedReference = guiInformation.View.GetSingleUISelection<DataReference>();
 			// A selected component that is already shared disables the entry.
-			if (singleUISelection != null && IsComponentSharedQuery.InvokeAndWait(queryContext, singleUISelection))
+			if (selectedReference != null && IsComponentSharedQuery.InvokeAndWait(queryContext, selectedReference))
 			{
 				guiInformation.Enabled = false;
 				return;
 			}
-			DataReference mechanicalModel = ListOperations.TryFirst<DataReference>(ProjectSchematicHelper.GetDataReferencesByType(queryContext, modelDataContainer, "MechanicalModel"));
+			DataReference mechanicalModel = ProjectSchematicHelper.GetDataReferencesByType(queryContext, modelDataContainer, "MechanicalModel").TryFirst();
 			if (mechanicalModel == null)
 			{
 				guiInformation.Enabled = false;
@@ -230,18 +226,18 @@ namespace Melmedex.Simulation.GUI
 				return;
 			}
 			DataContainerReference staticContainer = queryContext.Project.GetStaticContainer(CreateSchematicCommand.StaticID);
-			IEnumerable<DataReference> dataReferencesByType;
+			IEnumerable<DataReference> components;
 			// The read lock covers only fetching the component list. Each property is read after
 			// the lock is released.
 			using (queryContext.ContainerReadLock(staticContainer))
 			{
-				dataReferencesByType = queryContext.Project.GetDataReferencesByType(staticContainer, "Component");
+				components = queryContext.Project.GetDataReferencesByType(staticContainer, "Component");
 			}
 			bool isSharedFromSelection = false;
-			foreach (DataReference component in dataReferencesByType)
+			foreach (DataReference component in components)
 			{
 				DataReference sharedFrom = DataModelHelper.GetProperty<DataReference>(queryContext, component, "DataSharedFrom");
-				if (singleUISelection != null && sharedFrom != null && sharedFrom.DataIdentifier.Equals(singleUISelection.DataIdentifier))
+				if (selectedReference != null && sharedFrom != null && sharedFrom.DataIdentifier.Equals(selectedReference.DataIdentifier))
 				{
 					isSharedFromSelection = true;
 				}
@@ -273,7 +269,7 @@ namespace Melmedex.Simulation.GUI
 
 		protected override string GetStatusMessage()
 		{
-			return Message.Format("Starting Mechanical...", new object[0]);
+			return Message.Format("Starting Mechanical...");
 		}
 
 		protected override void InvokeCommand(GuiOperationContext context, DataContainerReference dcr)
@@ -318,7 +314,7 @@ namespace Melmedex.Simulation.GUI
 
 		protected override string GetStatusMessage()
 		{
-			return Message.Format("Starting Mechanical...", new object[0]);
+			return Message.Format("Starting Mechanical...");
 		}
 
 		protected override void InvokeCommand(GuiOperationContext context, DataContainerReference dcr)

@@ -27,8 +27,8 @@ namespace Melmedex.Simulation.GUI
 			// shared FrameworkEvents, so creating more than one instance makes both handlers run
 			// once per instance.
 			FrameworkEvents instance = FrameworkEvents.Instance;
-			instance.ContainerDeleted += new EventHandler<FrameworkEventArgs>(this.frameworkEvents_ContainerDeleted);
-			instance.EntitiesCreated += new EventHandler<FrameworkEventArgs>(this.frameworkEvents_EntitiesCreated);
+			instance.ContainerDeleted += this.frameworkEvents_ContainerDeleted;
+			instance.EntitiesCreated += this.frameworkEvents_EntitiesCreated;
 		}
 
 		/// <summary>
@@ -37,8 +37,8 @@ namespace Melmedex.Simulation.GUI
 		internal void StopWatchingFrameworkEvents()
 		{
 			FrameworkEvents instance = FrameworkEvents.Instance;
-			instance.ContainerDeleted -= new EventHandler<FrameworkEventArgs>(this.frameworkEvents_ContainerDeleted);
-			instance.EntitiesCreated -= new EventHandler<FrameworkEventArgs>(this.frameworkEvents_EntitiesCreated);
+			instance.ContainerDeleted -= this.frameworkEvents_ContainerDeleted;
+			instance.EntitiesCreated -= this.frameworkEvents_EntitiesCreated;
 		}
 
 		/// <summary>
@@ -55,10 +55,10 @@ namespace Melmedex.Simulation.GUI
 			{
 				return;
 			}
-			SystemTypeObject dataObject = Addin.GetDataObject<SystemTypeObject>(fullContext.Project.GetContainerObject(dataContainerReference, StringConstants.SimulationStringConstants.szMagicKey) as DataObjectContainer);
+			SystemTypeObject systemType = Addin.GetDataObject<SystemTypeObject>(fullContext.Project.GetContainerObject(dataContainerReference, StringConstants.SimulationStringConstants.szMagicKey));
 			// All three type strings must match exactly. Any other system, or a container without
 			// a SystemTypeObject, is left untouched.
-			if (dataObject == null || !(dataObject.SolverType == "MELMEDEX") || !(dataObject.PhysicsType == "Customizable") || !(dataObject.AnalysisType == "DesignAssessment"))
+			if (systemType == null || systemType.SolverType != "MELMEDEX" || systemType.PhysicsType != "Customizable" || systemType.AnalysisType != "DesignAssessment")
 			{
 				return;
 			}
@@ -66,12 +66,12 @@ namespace Melmedex.Simulation.GUI
 			{
 				// Only entities of type DesignAssessmentSetupSettingsType are handled; every other
 				// created entity is skipped.
-				if (!(dataReference.Type != "DesignAssessmentSetupSettingsType"))
+				if (dataReference.Type == "DesignAssessmentSetupSettingsType")
 				{
 					SetupDesignAssessmentHelper setupDesignAssessmentHelper = new SetupDesignAssessmentHelper();
 					// A fresh helper and default directory are taken for each settings entity, so
 					// appending a file name below never carries over to the next entity.
-					string text = setupDesignAssessmentHelper.GetDefaultAttribFileDirectory();
+					string attributeFile = setupDesignAssessmentHelper.GetDefaultAttribFileDirectory();
 					foreach (DesignAssessmentContextMenuData.MenuEntry menuEntry in Addin.DesignAssessmentContextMenuData.menuItems)
 					{
 						if (menuEntry.bDefaultItem)
@@ -81,13 +81,13 @@ namespace Melmedex.Simulation.GUI
 							// directory replaces the default path entirely.
 							if (System.IO.Path.GetDirectoryName(menuEntry.File) == string.Empty)
 							{
-								text += menuEntry.File;
+								attributeFile += menuEntry.File;
 							}
 							else
 							{
-								text = menuEntry.File;
+								attributeFile = menuEntry.File;
 							}
-							setupDesignAssessmentHelper.ProcessSelectedFile(fullContext, dataContainerReference, text);
+							setupDesignAssessmentHelper.ProcessSelectedFile(fullContext, dataContainerReference, attributeFile);
 							// Only the first entry flagged as default is applied. Later default
 							// entries are ignored.
 							break;
@@ -115,18 +115,14 @@ namespace Melmedex.Simulation.GUI
 			{
 				IFullContext context = eventInfo.GetData("CommandContext") as IFullContext;
 				string handlerName = eventInfo.GetData("SolveHandlerName") as string;
-				List<int> list = eventInfo.GetData("EnvironmentIds") as List<int>;
-				// Environments are solved one after another in list order, and the return sits
-				// inside the using block, so a Solve event never reaches the checks below.
-				using (List<int>.Enumerator enumerator = list.GetEnumerator())
+				List<int> environmentIds = eventInfo.GetData("EnvironmentIds") as List<int>;
+				// Environments are solved one after another in list order, and a Solve event never
+				// reaches the checks below.
+				foreach (int environmentId in environmentIds)
 				{
-					while (enumerator.MoveNext())
-					{
-						int environmentId = enumerator.Current;
-						this.SolveEnvironment(context, environmentId, handlerName);
-					}
-					return;
+					this.SolveEnvironment(context, environmentId, handlerName);
 				}
+				return;
 			}
 			if (eventInfo.Name.Equals("ForceTableModelUpdate"))
 			{
@@ -191,11 +187,10 @@ namespace Melmedex.Simulation.GUI
 				// Modal, modal multiphysics and buckling systems are grouped under the harmonic
 				// flag.
 				bool isHarmonic = isModalStructural || isModalMultiphysics || isBuckling;
-				bool isRbd = isRigidBodyDynamics;
-				DataObjectContainer originatorObject = CurrentContext.AsQueryContext.Project.GetContainerObject(sourceContainer, StringConstants.SimulationStringConstants.szMagicKey) as DataObjectContainer;
+				DataObjectContainer originatorObject = CurrentContext.AsQueryContext.Project.GetContainerObject(sourceContainer, StringConstants.SimulationStringConstants.szMagicKey);
 				// The type is read through the query context, but the objects are written through
 				// the write context.
-				SimulationSolutionOutputProviderHelper.CreateObjectsForDownstream(CurrentContext.AsWriteContext, originatorObject, isStructural, isHarmonic, isRbd, downstreamDCR);
+				SimulationSolutionOutputProviderHelper.CreateObjectsForDownstream(CurrentContext.AsWriteContext, originatorObject, isStructural, isHarmonic, isRigidBodyDynamics, downstreamDCR);
 				return;
 			}
 			else if (eventInfo.Topic == "DownstreamContainerRemoved" && eventInfo.Name == "DownstreamContainerRemoved" && eventInfo.Source == "Infrastructure")
@@ -216,9 +211,8 @@ namespace Melmedex.Simulation.GUI
 				bool isExplicitLsdyna = SimulationSolutionOutputProviderHelper.IsExplicitStructuralLsdyna(analysisType, physicsType, solverType);
 				bool isStructural = isStaticStructural || isTransientStructural || isExplicitAutodyn || isExplicitLsdyna;
 				bool isHarmonic = isModalStructural || isModalMultiphysics || isBuckling;
-				bool isRbd = isRigidBodyDynamics;
-				DataObjectContainer originatorObject = CurrentContext.AsQueryContext.Project.GetContainerObject(container, StringConstants.SimulationStringConstants.szMagicKey) as DataObjectContainer;
-				SimulationSolutionOutputProviderHelper.RemoveObjectsForDownstream(CurrentContext.AsWriteContext, originatorObject, isStructural, isHarmonic, isRbd, dcr);
+				DataObjectContainer originatorObject = CurrentContext.AsQueryContext.Project.GetContainerObject(container, StringConstants.SimulationStringConstants.szMagicKey);
+				SimulationSolutionOutputProviderHelper.RemoveObjectsForDownstream(CurrentContext.AsWriteContext, originatorObject, isStructural, isHarmonic, isRigidBodyDynamics, dcr);
 			}
 		}
 
@@ -230,23 +224,19 @@ namespace Melmedex.Simulation.GUI
 		{
 			foreach (DataContainerReference dataContainerReference in context.Project.GetContainersByType("Melmedex.Simulation.Core.Addin:SimulationResults"))
 			{
-				using (IEnumerator<DataReference> referenceEnumerator = ProjectSchematicHelper.GetDataReferencesByType(context, dataContainerReference, "SimulationResults").GetEnumerator())
+				foreach (DataReference dataReference in ProjectSchematicHelper.GetDataReferencesByType(context, dataContainerReference, "SimulationResults"))
 				{
-					while (referenceEnumerator.MoveNext())
+					DataSourceHelper dataSourceHelper = new DataSourceHelper(context);
+					DataReference entity = dataSourceHelper.GetEntity(dataReference.Container, dataSourceHelper.GetSimulationSetupEntityType(dataReference.Container));
+					if (DataModelHelper.GetProperty<int>(context, entity, "EnvironmentId") == environmentId)
 					{
-						DataReference dataReference = referenceEnumerator.Current;
-						DataSourceHelper dataSourceHelper = new DataSourceHelper(context);
-						DataReference entity = dataSourceHelper.GetEntity(dataReference.Container, dataSourceHelper.GetSimulationSetupEntityType(dataReference.Container));
-						if (DataModelHelper.GetProperty<int>(context, entity, "EnvironmentId") == environmentId)
-						{
-							// The handler name is stored on the setup entity before the update
-							// runs, so the update picks up the handler chosen for this solve.
-							DataModelHelper.SetProperty<string>(context, entity, "SolveHandlerName", solveHandlerName);
-							DataReference projectSchematicCell = ProjectSchematicHelper.GetProjectSchematicCell(context, dataReference.Container);
-							// Each update is waited on before the next results reference is
-							// examined.
-							UpdateComponentCommand.InvokeAndWait(context, projectSchematicCell, true, null);
-						}
+						// The handler name is stored on the setup entity before the update
+						// runs, so the update picks up the handler chosen for this solve.
+						DataModelHelper.SetProperty<string>(context, entity, "SolveHandlerName", solveHandlerName);
+						DataReference projectSchematicCell = ProjectSchematicHelper.GetProjectSchematicCell(context, dataReference.Container);
+						// Each update is waited on before the next results reference is
+						// examined.
+						UpdateComponentCommand.InvokeAndWait(context, projectSchematicCell, true, null);
 					}
 				}
 			}

@@ -54,8 +54,8 @@ namespace Melmedex.Simulation.GUI
 
                 // Without an upstream solution container the method returns before locking,
                 // refreshing or updating the view.
-                var setupContainer = dataSource.GetSourceContainer(resultDataContainer, "Melmedex.Simulation.Core.Addin:SimulationSolution", false);
-                if (setupContainer == null)
+                var solutionContainer = dataSource.GetSourceContainer(resultDataContainer, "Melmedex.Simulation.Core.Addin:SimulationSolution", false);
+                if (solutionContainer == null)
                 {
                     return;
                 }
@@ -86,14 +86,14 @@ namespace Melmedex.Simulation.GUI
                                 RefreshComponentCommand.InvokeAndWait(context.CommandContext, components[0]);
                             }
 
-                            var setupComponent = dataSource.GetSourceContainer(resultDataContainer, "Melmedex.Simulation.Core.Addin:SimulationSetup", false);
-                            components = GetComponentsForContainerQuery.InvokeAndWait(context.CommandContext, setupComponent, false);
+                            var setupContainer = dataSource.GetSourceContainer(resultDataContainer, "Melmedex.Simulation.Core.Addin:SimulationSetup", false);
+                            components = GetComponentsForContainerQuery.InvokeAndWait(context.CommandContext, setupContainer, false);
                             if (components.Count > 0)
                             {
                                 RefreshComponentCommand.InvokeAndWait(context.CommandContext, components[0]);
                             }
 
-                            components = GetComponentsForContainerQuery.InvokeAndWait(context.CommandContext, setupContainer, false);
+                            components = GetComponentsForContainerQuery.InvokeAndWait(context.CommandContext, solutionContainer, false);
                             if (components.Count > 0)
                             {
                                 RefreshComponentCommand.InvokeAndWait(context.CommandContext, components[0]);

@@ -53,7 +53,7 @@ namespace Melmedex.Simulation.GUI
                 return;
             }
 
-            if (!ReadOnlyModeHelpers.AllowEditInNormalModeForSoluttion(guiInformation))
+            if (!ReadOnlyModeHelpers.AllowEditInNormalModeForSolution(guiInformation))
             {
                 guiInformation.Enabled = false;
             }

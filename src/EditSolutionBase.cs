@@ -61,14 +61,14 @@ namespace Melmedex.Simulation.GUI
                 
                 // Stays true when upstream data is stale and no prompt is required, so the refresh
                 // runs silently; it becomes false only when the user turns the prompt down.
-                bool promptUserForRefresh = false;
+                bool isRefreshNeeded = false;
                 if (StateHelper.IsAnyUpstreamContainerRefreshRequired(context.CommandContext, allContainersInSystem, solutionContainer))
                 {
-                    promptUserForRefresh = true;
+                    isRefreshNeeded = true;
                     if (UIHelpers.ShouldPromptUserToRefreshContainers(context,
                         Addin.ParameterValueRefreshPending, allContainersInSystem))
                     {
-                        if (!UIHelpers.PromptToRefreshUpstreamData()) promptUserForRefresh = false;
+                        if (!UIHelpers.PromptToRefreshUpstreamData()) isRefreshNeeded = false;
                     }
                 }
 
@@ -78,7 +78,7 @@ namespace Melmedex.Simulation.GUI
                 // be closed or reopened between them.
                 using (new EditorLocker(context.CommandContext, solutionContainer))
                 {
-                    if (promptUserForRefresh)
+                    if (isRefreshNeeded)
                     {
                         // The final false argument is passed through unchanged; the returned model
                         // container is used both for the state check and for the refresh.
@@ -133,7 +133,7 @@ namespace Melmedex.Simulation.GUI
                             // not leave it open; other failures leave it running.
                             foreach (Exception innerException in exception.InnerExceptions)
                             {
-                                if (((Exception)innerException.InnerException) is RefreshFailedException)
+                                if (innerException.InnerException is RefreshFailedException)
                                 {
                                     using (context.CommandContext.DisableRecording())
                                     {

@@ -28,7 +28,7 @@ public class ReadOnlyModeHelpers
             return false;
         }
 
-        var dcr = (DataContainerReference)null;
+        DataContainerReference dcr = null;
         // Only a model container is used directly; any other cell is mapped to the model container
         // of its own system.
         if (context.Project.GetContainerType(containerReference) != "Melmedex.Simulation.Core.Addin:SimulationModel")
@@ -101,7 +101,7 @@ public class ReadOnlyModeHelpers
     /// </summary>
     private static bool AllowEditInNormalModeForContainer(IQueryContext context, DataContainerReference containerReference)
     {
-        var dcr = (DataContainerReference)null;
+        DataContainerReference dcr = null;
         var systemDataReference = ProjectHierarchyHelpers.GetSystemForContainer(context, containerReference);
         if (systemDataReference != null)
         {
@@ -157,7 +157,7 @@ public class ReadOnlyModeHelpers
             return false;
         }
         // Editing is blocked while a design point update runs on this container.
-        return Core.Addin.IsRunningDesignPointUpdate(context, container) ? false : true;
+        return !Core.Addin.IsRunningDesignPointUpdate(context, container);
     }
 
     /// <summary>
@@ -197,7 +197,7 @@ public class ReadOnlyModeHelpers
         {
             return false;
         }
-        return Core.Addin.IsRunningDesignPointUpdate(context, container) ? false : true;
+        return !Core.Addin.IsRunningDesignPointUpdate(context, container);
     }
 
     internal static bool AllowEditInReadOnlyForSolution(GuiInformationContext guiInformation)
@@ -211,7 +211,7 @@ public class ReadOnlyModeHelpers
         return AllowEditInReadOnlyModeForContainer(context, srcContainer);
     }
 
-    internal static bool AllowEditInNormalModeForSoluttion(GuiInformationContext guiInformation)
+    internal static bool AllowEditInNormalModeForSolution(GuiInformationContext guiInformation)
     {
         var context = guiInformation.QueryContext;
         var container = Addin.GetSolutionDataContainer(guiInformation.View, context.Project);
@@ -235,7 +235,7 @@ public class ReadOnlyModeHelpers
         {
             return false;
         }
-        return Core.Addin.IsRunningDesignPointUpdate(context, container) ? false : true;
+        return !Core.Addin.IsRunningDesignPointUpdate(context, container);
     }
 
     internal static bool AllowEditInReadOnlyForSetup(GuiInformationContext guiInformation)

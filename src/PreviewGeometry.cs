@@ -38,7 +38,7 @@ namespace Melmedex.Simulation.GUI
         }
 
         /// <summary>
-        /// Shared entry point. It starts the editor if needed, previews against the solution
+        /// Shared entry point. It starts the editor if needed, previews against the model
         /// container, reopens the editor for dcr's type, and then refilters the analysis for the
         /// system of the selected geometry.
         /// </summary>
@@ -66,20 +66,20 @@ namespace Melmedex.Simulation.GUI
             using (new StatusBarMessageHelper(context, guiOperation, statusBarText))
             {
                 var system = ProjectHierarchyHelpers.GetSystemForContainer(context.CommandContext, dcr);
-                var solutionContainer = dcr;
+                var modelContainer = dcr;
                 // For an enhanced model, the preview runs on the plain SimulationModel container
                 // of the same system. The later edit step still uses dcr itself.
                 if (dcr.Type == "Melmedex.Simulation.Core.Addin:SimulationEnhancedModel")
                 {
-                    solutionContainer = ProjectHierarchyHelpers.GetDataContainerReferenceByContainerType(
+                    modelContainer = ProjectHierarchyHelpers.GetDataContainerReferenceByContainerType(
                         "Melmedex.Simulation.Core.Addin:SimulationModel", context.CommandContext, system);
                 }
                 // The lock is held across the connection lookup, the editor start and the preview.
                 // It is released before the model editor is reopened.
-                using (new EditorLocker(context.CommandContext, solutionContainer))
+                using (new EditorLocker(context.CommandContext, modelContainer))
                 {
                     var connection = new DataSourceHelper(context.CommandContext).GetEntity(
-                        solutionContainer, "SimulationConnection");
+                        modelContainer, "SimulationConnection");
 
                     var conn = Melmedex.Simulation.Core.Addin.GetSimulationConnectionObject(context.CommandContext, connection);
                     using (context.CommandContext.DisableRecording())
@@ -88,7 +88,7 @@ namespace Melmedex.Simulation.GUI
                         // Recording is disabled while it starts.
                         if (conn.MechanicalApplicationApi == null)
                         {
-                            StartSimulationEditor.InvokeAndWait(context.CommandContext, solutionContainer, false, true);
+                            StartSimulationEditor.InvokeAndWait(context.CommandContext, modelContainer, false, true);
                         }
                     }
 
@@ -96,7 +96,7 @@ namespace Melmedex.Simulation.GUI
                     // message. The original exception goes only to the trace output.
                     try
                     {
-                        Melmedex.Simulation.Core.Commands.PreviewGeometry.InvokeAndWait(context.CommandContext, solutionContainer);
+                        Melmedex.Simulation.Core.Commands.PreviewGeometry.InvokeAndWait(context.CommandContext, modelContainer);
                     }
                     catch (CommandFailedException ex)
                     {

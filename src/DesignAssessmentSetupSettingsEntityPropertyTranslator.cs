@@ -22,13 +22,13 @@ namespace Melmedex.Simulation.GUI
   {
     string setupSolverTargetGroupLabel;
     string solverTargetLabel;
-    string userFileNameLable;
+    string userFileNameLabel;
 
     public DesignAssessmentSetupSettingsEntityPropertyTranslator()
     {
       setupSolverTargetGroupLabel = Locale.Message.Format("Design Assessment Settings");
       solverTargetLabel = Locale.Message.Format("Assessment Type");
-      userFileNameLable = Locale.Message.Format("User Attribute File");
+      userFileNameLabel = Locale.Message.Format("User Attribute File");
     }
 
     #region IDataReferencePropertyTranslator Members
@@ -100,7 +100,7 @@ namespace Melmedex.Simulation.GUI
           // by the space.
           if (selection.Equals("UserDefined") || selection.Equals("User Defined"))
           {
-            StringSpec userFileSpec = new StringSpec() { Access = SpecAccess.ReadOnly, Group = setupSolverTargetGroupLabel, Label = userFileNameLable };
+            StringSpec userFileSpec = new StringSpec() { Access = SpecAccess.ReadOnly, Group = setupSolverTargetGroupLabel, Label = userFileNameLabel };
             // The file name is shown read-only. It only changes when a new SolverTarget is chosen.
             return new PropertyRecord(entity, userFileSpec, "UserAttributeFile", userFile, position: 1);
           }
@@ -211,8 +211,8 @@ namespace Melmedex.Simulation.GUI
     {
       if (entity.Type == "DesignAssessmentSetupSettingsType")
       {
-        SystemTypeObject ataSystemType = Addin.GetDataObject<SystemTypeObject>(context.Project.GetContainerObject(entity.Container, SimulationStringConstants.szMagicKey));
-        if (ataSystemType != null && ataSystemType.SolverType == "MELMEDEX" && ataSystemType.PhysicsType == "Customizable" && ataSystemType.AnalysisType == "DesignAssessment" )
+        SystemTypeObject systemType = Addin.GetDataObject<SystemTypeObject>(context.Project.GetContainerObject(entity.Container, SimulationStringConstants.szMagicKey));
+        if (systemType != null && systemType.SolverType == "MELMEDEX" && systemType.PhysicsType == "Customizable" && systemType.AnalysisType == "DesignAssessment" )
         {
           return true;
         }

@@ -56,19 +56,19 @@ namespace Melmedex.Simulation.GUI
                     ShouldTranslateOptionLabels = false
                 };
                 
-                var solverName = DataModelHelper.GetProperty<string>(context, entity, ModelComponentProperties.LicensePropertyName);
+                var licenseName = DataModelHelper.GetProperty<string>(context, entity, ModelComponentProperties.LicensePropertyName);
                 
                 // A stored license that is no longer offered is shown as the preference option, so
                 // the record never holds a value outside Options.
-                if (!licenses.Contains(solverName))
+                if (!licenses.Contains(licenseName))
                 {
-                    solverName = string.Empty;
+                    licenseName = string.Empty;
                 }
 
                 return new PropertyRecord(entity,
                     licenseData,
                     ModelComponentProperties.LicensePropertyName,
-                    new string[] { solverName }, false, 0);
+                    new string[] { licenseName }, false, 0);
             }
 
             return null;

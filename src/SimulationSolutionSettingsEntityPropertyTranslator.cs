@@ -147,9 +147,9 @@ namespace Melmedex.Simulation.GUI
                                     // see the same items.
                                     var applicableList = applicableEnum as IList<string> ?? applicableEnum.ToList();
 
-                                    var spacer = ListOperations.Count(applicableList);
-                                    var options = new string[spacer];
-                                    var optionDisplays = new string[spacer];
+                                    var count = ListOperations.Count(applicableList);
+                                    var options = new string[count];
+                                    var optionDisplays = new string[count];
 
                                     var cnt = 0;
 
@@ -190,11 +190,11 @@ namespace Melmedex.Simulation.GUI
                 }
                 if (memberName == "SolveManager")
                 {
-                    var isDefault = DataModelHelper.GetProperty<string>(context, entity, "UpdateOption");
+                    var updateOption = DataModelHelper.GetProperty<string>(context, entity, "UpdateOption");
                     string label;
                     // Both branches produce the same label. The lock in the default branch guards
                     // only that assignment.
-                    switch (isDefault)
+                    switch (updateOption)
                     {
                         case "Use application default":
                             lock (StaticHelper.SolveHandlersLock)

@@ -5,8 +5,8 @@ using Melmedex.UI.Attributes;
 namespace Melmedex.Simulation.GUI
 {
     /// <summary>
-    /// TransferToDesignValidationSystem Gui Operation class.  Transfers model information and materials from an upstream Mechanical cell.
-    /// vters into a new Design Validation System cell
+    /// TransferToDesignValidationSystem Gui Operation class.  Transfers model information and materials from an upstream Mechanical cell
+    /// into a new Design Validation System cell.
     /// </summary>
 
     [GuiOperation("Transfer to Design Validation System (Model)", ImageName = "mechanical")]

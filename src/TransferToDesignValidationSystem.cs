@@ -16,8 +16,8 @@ using Melmedex.Utilities;
 namespace Melmedex.Simulation.GUI
 {
     /// <summary>
-    /// TransferToDesignValidationSystem Gui Operation class. Transfers model information and materials from an upstream Mechanical cell.
-    /// vters into a new Design Validation System cell 
+    /// TransferToDesignValidationSystem Gui Operation class. Transfers model information and materials from an upstream Mechanical cell
+    /// into a new Design Validation System cell.
     /// </summary>
 
     public class TransferToDesignValidationSystem : IGuiOperation
@@ -45,13 +45,13 @@ namespace Melmedex.Simulation.GUI
             };
 
             // Duplicate simulations on Environments only containing upstream setups
-            var modelContainer = Melmedex.Simulation.GUI.Addin.GetResultDataContainer(context.View, context.View.Project);
-            var modelSemContainer = Melmedex.Simulation.Core.Addin.GetModelContainer(context.CommandContext, modelContainer);
-            var structuralOptimizationSystem = ProjectHierarchyHelper.GetSystemForContainer(context.CommandContext, modelContainer);
+            var resultsContainer = Melmedex.Simulation.GUI.Addin.GetResultDataContainer(context.View, context.View.Project);
+            var modelSemContainer = Melmedex.Simulation.Core.Addin.GetModelContainer(context.CommandContext, resultsContainer);
+            var structuralOptimizationSystem = ProjectHierarchyHelper.GetSystemForContainer(context.CommandContext, resultsContainer);
 
             // Upstream solution containers, excluding any that belong to the optimization system
             // itself.
-            var solutionContainers = GetAllSolutionContainersOfUpstreamSystems(context.CommandContext, modelContainer, structuralOptimizationSystem.Name);
+            var solutionContainers = GetAllSolutionContainersOfUpstreamSystems(context.CommandContext, resultsContainer, structuralOptimizationSystem.Name);
 
             var environmentIdsIntersecting = Melmedex.Simulation.Core.Commands.Duplicate.DuplicateMultiSystemHelpers.MultiSystemDuplicateCommand.GetEnvironmentIdsFromSolutionContainers(solutionContainers.ToList(), context.CommandContext);
 
@@ -87,7 +87,7 @@ namespace Melmedex.Simulation.GUI
             var simGeom = ProjectHierarchyHelpers.GetSimulationDataReference("Geometry", context.CommandContext, newestAnalysis);
             var model = ProjectHierarchyHelpers.GetSimulationDataReference("MechanicalModel", context.CommandContext, newestAnalysis);
 
-            var structOptComponent = GetMasterComponentForContainerQuery.InvokeAndWait(modelContainer);
+            var structOptComponent = GetMasterComponentForContainerQuery.InvokeAndWait(resultsContainer);
             var simComponent = GetMasterComponentForContainerQuery.InvokeAndWait(simGeom.Container);
             var mechModelComp = GetMasterComponentForContainerQuery.InvokeAndWait(model.Container);
 
@@ -127,24 +127,24 @@ namespace Melmedex.Simulation.GUI
             context.Visible = false;
             context.Enabled = false;
 
-            var solutionContainer = Addin.GetResultDataContainer(context.View, context.View.Project);
-            if (solutionContainer == null)
+            var resultsContainer = Addin.GetResultDataContainer(context.View, context.View.Project);
+            if (resultsContainer == null)
                 return;
 
             // The system type Id comes from the first GetSystemType result.
-            var productLicense = DataModelHelper.GetProperty<string>(context.QueryContext, Melmedex.Simulation.Core.Queries.GetSystemType.InvokeAndWait(context.QueryContext, solutionContainer).TryFirst(), "Id");
+            var systemTypeId = DataModelHelper.GetProperty<string>(context.QueryContext, Melmedex.Simulation.Core.Queries.GetSystemType.InvokeAndWait(context.QueryContext, resultsContainer).TryFirst(), "Id");
 
-            if (!ReadOnlyModeHelpers.IsResultContainerSelected(context) || productLicense != "Structural Optimization (MELMEDEX)")
+            if (!ReadOnlyModeHelpers.IsResultContainerSelected(context) || systemTypeId != "Structural Optimization (MELMEDEX)")
                 return;
-            var structureOptSystem = ProjectHierarchyHelper.GetSystemForContainer(context.QueryContext, solutionContainer);
-            var upstreamSolutions = GetSolutionContainersOfUpstreamSystems(context.QueryContext, solutionContainer, structureOptSystem.Name);
+            var structureOptSystem = ProjectHierarchyHelper.GetSystemForContainer(context.QueryContext, resultsContainer);
+            var upstreamSolutions = GetSolutionContainersOfUpstreamSystems(context.QueryContext, resultsContainer, structureOptSystem.Name);
 
             // Only the first upstream solution is checked here, while Invoke uses all of them.
             if (!upstreamSolutions.Any())
                 return;
 
-            var solutionContainerSystem = upstreamSolutions.First();
-            var environmentIdsIntersecting = Melmedex.Simulation.Core.Commands.Duplicate.DuplicateMultiSystemHelpers.MultiSystemDuplicateCommand.GetEnvironmentIdsFromSolutionContainers(new[] { solutionContainerSystem }, context.QueryContext);
+            var upstreamSolution = upstreamSolutions.First();
+            var environmentIdsIntersecting = Melmedex.Simulation.Core.Commands.Duplicate.DuplicateMultiSystemHelpers.MultiSystemDuplicateCommand.GetEnvironmentIdsFromSolutionContainers(new[] { upstreamSolution }, context.QueryContext);
             if (environmentIdsIntersecting.Count == 0)
             {
                 return;
@@ -152,10 +152,10 @@ namespace Melmedex.Simulation.GUI
             context.Visible = true;
 
             // When the Mechanical is busy, cannot run the create system command
-            var system = ProjectHierarchyHelpers.GetSystemForContainer(context.QueryContext, solutionContainerSystem);
+            var system = ProjectHierarchyHelpers.GetSystemForContainer(context.QueryContext, upstreamSolution);
             // The busy check applies only to a running connection. ApplicationBusyException leaves
             // the item visible but disabled.
-            var simConnection = Melmedex.Simulation.Core.Addin.GetSimulationConnectionObject(context.QueryContext, system, solutionContainerSystem);
+            var simConnection = Melmedex.Simulation.Core.Addin.GetSimulationConnectionObject(context.QueryContext, system, upstreamSolution);
             if (simConnection.IsRunning())
             {
                 try
@@ -196,8 +196,8 @@ namespace Melmedex.Simulation.GUI
                 yield break;
             foreach (var solution in solutions)
             {
-                var system = solution.Value.TryFirst();
-                foreach (var containerReference in GetSolutionContainersOfUpstreamSystems(context, system, sourceSystemName))
+                var sourceContainer = solution.Value.TryFirst();
+                foreach (var containerReference in GetSolutionContainersOfUpstreamSystems(context, sourceContainer, sourceSystemName))
                     yield return containerReference;
             }
         }

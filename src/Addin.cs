@@ -63,11 +63,11 @@ namespace Melmedex.Simulation.GUI
 
             try
             {
-                RegistryKey MechaniaclKey = Registry.OpenKey("Mechanical");
-                RegistryKey PreviousKey = MechaniaclKey.OpenSubKey("LastExtensionIndex");
+                RegistryKey MechanicalKey = Registry.OpenKey("Mechanical");
+                RegistryKey PreviousKey = MechanicalKey.OpenSubKey("LastExtensionIndex");
                 string ExtensionIndexString = PreviousKey.GetStringValue(type);
                 PreviousKey.Close();
-                MechaniaclKey.Close();
+                MechanicalKey.Close();
                 // Parsing runs after both keys are closed, so a bad stored value doesn't leave a
                 // key open; it only falls back to the default.
                 ExtensionIndex = int.Parse(ExtensionIndexString);
@@ -87,13 +87,13 @@ namespace Melmedex.Simulation.GUI
         {
             try
             {
-                RegistryKey MechaniaclKey = Registry.CreateKey("Mechanical");
-                RegistryKey PreviousExtensionKey = MechaniaclKey.CreateSubKey("LastExtensionIndex");
+                RegistryKey MechanicalKey = Registry.CreateKey("Mechanical");
+                RegistryKey PreviousExtensionKey = MechanicalKey.CreateSubKey("LastExtensionIndex");
 
                 PreviousExtensionKey.SetValue(type, index.ToString());
 
                 PreviousExtensionKey.Close();
-                MechaniaclKey.Close();
+                MechanicalKey.Close();
 
                 // The registry is saved after the keys are closed, so the new index persists
                 // beyond this session. Any failure here is ignored and the previous value remains.
@@ -111,13 +111,13 @@ namespace Melmedex.Simulation.GUI
         {
             try
             {
-                RegistryKey MechaniaclKey = Registry.CreateKey("Mechanical");
-                RegistryKey PreviousKey = MechaniaclKey.CreateSubKey("LastOpenedFolders");
+                RegistryKey MechanicalKey = Registry.CreateKey("Mechanical");
+                RegistryKey PreviousKey = MechanicalKey.CreateSubKey("LastOpenedFolders");
 
                 PreviousKey.SetValue(type, folder);
 
                 PreviousKey.Close();
-                MechaniaclKey.Close();
+                MechanicalKey.Close();
 
                 // Same pattern as SetLastExtensionIndex: write, close both keys, then save. Errors
                 // are ignored.
@@ -138,11 +138,11 @@ namespace Melmedex.Simulation.GUI
 
             try
             {
-                RegistryKey MechaniaclKey = Registry.OpenKey("Mechanical");
-                RegistryKey PreviousKey = MechaniaclKey.OpenSubKey("LastOpenedFolders");
+                RegistryKey MechanicalKey = Registry.OpenKey("Mechanical");
+                RegistryKey PreviousKey = MechanicalKey.OpenSubKey("LastOpenedFolders");
                 LastOpenedFolder = PreviousKey.GetStringValue(type);
                 PreviousKey.Close();
-                MechaniaclKey.Close();
+                MechanicalKey.Close();
             }
             catch (Exception)
             {
@@ -678,30 +678,30 @@ namespace Melmedex.Simulation.GUI
                 // simulation setup container.
                 if (dcr == null) return;
                 if (CurrentContext.AsQueryContext.Project.GetContainerType(dcr) != "Melmedex.Simulation.Core.Addin:SimulationSetup") return;
-                DataObjectContainer setupDataObjContainer = (DataObjectContainer)CurrentContext.AsQueryContext.Project.GetContainerObject(dcr, SimulationStringConstants.szMagicKey);
+                DataObjectContainer setupDataObjContainer = CurrentContext.AsQueryContext.Project.GetContainerObject(dcr, SimulationStringConstants.szMagicKey);
 
-                bool IsItaDesignAssessment = false;
+                bool isDesignAssessment = false;
                 SystemTypeObject systemobj = GetDataObject<SystemTypeObject>(setupDataObjContainer);
                 if (systemobj != null)
                 {
                     // Design assessment is identified by all three system values together. IsForDA
                     // applies the same test.
                     if (systemobj.SolverType == "MELMEDEX" && systemobj.PhysicsType == "Customizable" && systemobj.AnalysisType == "DesignAssessment")
-                        IsItaDesignAssessment = true;
+                        isDesignAssessment = true;
                 }
-                DataReference da;
-                if (!IsItaDesignAssessment) return;
+                DataReference designAssessmentSetup;
+                if (!isDesignAssessment) return;
                 // The read lock is held only while the settings entity is looked up, not while
                 // menu entries are built.
                 using (CurrentContext.AsQueryContext.ContainerReadLock(dcr))
                 {
 
-                    da = CurrentContext.AsQueryContext.Project.GetDataReferencesByType(dcr, "DesignAssessmentSetupSettingsType").TryFirst();
+                    designAssessmentSetup = CurrentContext.AsQueryContext.Project.GetDataReferencesByType(dcr, "DesignAssessmentSetupSettingsType").TryFirst();
 
                 }
                 // The current solver target is compared by name with each entry below, so exactly
                 // the matching entry shows as checked.
-                string targetsolver = DataModelHelper.GetProperty<string>(CurrentContext.AsQueryContext, da, "SolverTarget");
+                string targetsolver = DataModelHelper.GetProperty<string>(CurrentContext.AsQueryContext, designAssessmentSetup, "SolverTarget");
                 foreach (var menuentry in DesignAssessmentContextMenuData.menuItems)
                 {
                     // Validity lists platform names, and the strings from GetCurrentPlatform must
@@ -854,7 +854,7 @@ namespace Melmedex.Simulation.GUI
             // system object with the design assessment values.
             if (entity.Type=="DesignAssessmentSetupSettingsType")
             {
-                var setupObjContainer = (DataObjectContainer)context.Project.GetContainerObject(entity.Container, SimulationStringConstants.szMagicKey);
+                var setupObjContainer = context.Project.GetContainerObject(entity.Container, SimulationStringConstants.szMagicKey);
                 SystemTypeObject systemobj = GetDataObject<SystemTypeObject>(setupObjContainer);
                 if (systemobj != null)
                 {

@@ -41,21 +41,21 @@ namespace Melmedex.Simulation.GUI
         /// </summary>
         protected virtual void InvokeEditModelOperation(GuiOperationContext context, IGuiOperation guiOperation, DataContainerReference dcr)
         {
-            var dataRefArray = context.View.GetSelection<DataReference>();
+            var selection = context.View.GetSelection<DataReference>();
 
             DataReference componentReference = null;
 
             // Finds the first selected component whose data container has the same type as dcr; it
             // stays null if none matches.
-            foreach (DataReference componentRefer in dataRefArray)
+            foreach (DataReference selectedReference in selection)
             {
 
-                if (componentRefer.Type == "Component")
+                if (selectedReference.Type == "Component")
                 {
-                    var dataContainerRef = DataModelHelper.GetProperty<DataContainerReference>(context.CommandContext, componentRefer, "DataContainer");
+                    var dataContainerRef = DataModelHelper.GetProperty<DataContainerReference>(context.CommandContext, selectedReference, "DataContainer");
                     if (context.Project.GetContainerType(dataContainerRef) == dcr.Type)
                     {
-                        componentReference = componentRefer;
+                        componentReference = selectedReference;
                         break;
                     }
                 }
@@ -178,9 +178,9 @@ namespace Melmedex.Simulation.GUI
                 {
                     IEnumerable<DataReference> components = DataModelHelper.GetProperty<IEnumerable<DataReference>>(context.CommandContext, foundSystem, "Components");
 
-                    foreach (DataReference componentReferences in components)
+                    foreach (DataReference component in components)
                     {
-                        if (componentReferences.Equals(componentReference))
+                        if (component.Equals(componentReference))
                         {
                             targetSystem = foundSystem;
                             break;

@@ -30,7 +30,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void B1_TheSetupMenuShowsTheAssessmentTypesOfThisPlatform()
+        public void TheSetupMenuShowsTheAssessmentTypesOfThisPlatform()
         {
             string menu = bench.Do("select DA Setup\nmenu");
 
@@ -43,7 +43,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void B2_ABuiltInTypeProcessesItsFileAndBecomesTheTarget()
+        public void ABuiltInTypeProcessesItsFileAndBecomesTheTarget()
         {
             var journal = bench.Journal("select DA Setup\nmenu\nrun Fatigue Life\nmenu\nrun Static Strength");
 
@@ -57,7 +57,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void B3_AChosenFileIsRecordedProcessedAndStored_AMissingOneChangesNothing()
+        public void AChosenFileIsRecordedProcessedAndStored_AMissingOneChangesNothing()
         {
             string file = UserXml();
             bench.Do("select DA Setup\nmenu\nrun Custom Rules", file);
@@ -76,7 +76,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void B4_TheSettingsRowsShowTheTypesAndTheUserFileOnlyWhenUserDefined()
+        public void TheSettingsRowsShowTheTypesAndTheUserFileOnlyWhenUserDefined()
         {
             string rows = bench.Do("select DA Setup\nprops");
 
@@ -99,7 +99,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void B5_ANewDesignAssessmentSystemGetsTheDefaultAttributeFile()
+        public void ANewDesignAssessmentSystemGetsTheDefaultAttributeFile()
         {
             var journal = bench.Journal("system DA2 DesignAssessment Customizable MELMEDEX");
 

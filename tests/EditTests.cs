@@ -17,7 +17,7 @@ namespace Melmedex.Simulation.GUI.Tests
         string[] Menus() => new[] { "Model", "Setup", "Solution", "Results" }.Select(c => bench.Do("select Static " + c + "\nmenu")).ToArray();
 
         [Fact]
-        public void D1_EditModel_OnTheModelCellsOnly()
+        public void EditModel_OnTheModelCellsOnly()
         {
             var menus = Menus();
             Assert.Contains("Edit... [mechanical] (EditModel)\n", menus[0]);
@@ -29,7 +29,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void D2_EditSetup_OnTheSetupCellOnly()
+        public void EditSetup_OnTheSetupCellOnly()
         {
             var menus = Menus();
             Assert.Contains("Edit... [mechanical] (EditSetup)\n", menus[1]);
@@ -38,7 +38,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void D3_EditSolution_OnTheSolutionCellOnly()
+        public void EditSolution_OnTheSolutionCellOnly()
         {
             var menus = Menus();
             Assert.Contains("Edit... [mechanical] (EditSolution)\n", menus[2]);
@@ -47,7 +47,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void D4_EditResult_RefreshesTheUpstreamCellsInOrderFirst()
+        public void EditResult_RefreshesTheUpstreamCellsInOrderFirst()
         {
             var menus = Menus();
             Assert.Contains("Edit... [mechanical] (EditResult)\n", menus[3]);
@@ -99,7 +99,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void D5_ReadOnlyEditing_ExcludesNormalEditingAndTheOtherWayRound()
+        public void ReadOnlyEditing_ExcludesNormalEditingAndTheOtherWayRound()
         {
             Assert.Equal(new[] { "EditSetup Static/Setup with UI read-only" }, bench.Journal("select Static Setup\nrun EditSetupInReadOnlyMode"));
             string menu = bench.Do("menu");
@@ -114,7 +114,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void D6_Post_ShowsOnResultsWithADummyModelOnly()
+        public void Post_ShowsOnResultsWithADummyModelOnly()
         {
             Assert.DoesNotContain("Post...", bench.Do("select Static Results\nmenu"));
             Assert.Contains("Post... [mechanical] (EditPostResult)\n", bench.Do("dummy Static\nmenu"));
@@ -122,7 +122,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void D7_PreviewGeometry_StartsTheEditorPreviewsAndReopensTheModel()
+        public void PreviewGeometry_StartsTheEditorPreviewsAndReopensTheModel()
         {
             Assert.DoesNotContain("Preview", bench.Do("select Static Model\nmenu"));
             Assert.Contains("Preview Assembled Geometry [mechanical] (PreviewGeometry)\n", bench.Do("select ACP Model\nmenu"));

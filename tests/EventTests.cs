@@ -17,7 +17,7 @@ namespace Melmedex.Simulation.GUI.Tests
         static object Handler(string system) => Bench.Property(system, "Setup", "SimulationSetup", "SolveHandlerName");
 
         [Fact]
-        public void F1_Solve_SetsTheHandlerAndUpdatesTheResultsOfItsEnvironmentsOnly()
+        public void Solve_SetsTheHandlerAndUpdatesTheResultsOfItsEnvironmentsOnly()
         {
             var journal = bench.Journal("raise Solve Cluster 2,9");
 
@@ -37,7 +37,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void F2_ForceTableModelUpdate_RefreshesThePropertyViewInAnInteractiveSessionOnly()
+        public void ForceTableModelUpdate_RefreshesThePropertyViewInAnInteractiveSessionOnly()
         {
             bench.Do("set Interactive false\nraise ForceTableModelUpdate");
             Assert.Equal(0, Workbench.PropertyViewRefreshes);
@@ -47,7 +47,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void F3_AfterAcquire_AddsTheSystemTypeOnce_TheNextSchematicSelectionRemovesIt()
+        public void AfterAcquire_AddsTheSystemTypeOnce_TheNextSchematicSelectionRemovesIt()
         {
             bench.Do("select Static Results\nraise AfterAcquire Static Results\nraise AfterAcquire Static Solution");
             Assert.Contains("property table shows SystemType", Workbench.Describe());
@@ -74,7 +74,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void F4_DownstreamContainers_CreateAndRemoveTheObjectsOfTheSystemKind()
+        public void DownstreamContainers_CreateAndRemoveTheObjectsOfTheSystemKind()
         {
             bench.Do("system Rbd Transient Structural RBD");
 
@@ -85,7 +85,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void F5_DeletedContainersLeaveTheCellIdCache_AMovedSystemGetsNewCellIds()
+        public void DeletedContainersLeaveTheCellIdCache_AMovedSystemGetsNewCellIds()
         {
             bench.Do("select Static Solution\nrun EditSolution");
             Assert.Contains("cell ID cache holds Static/Solution", Workbench.Describe());
@@ -101,7 +101,7 @@ namespace Melmedex.Simulation.GUI.Tests
         static string CellId(string system, string cell) => DataModelHelper.GetProperty<string>(null, Workbench.Cell(system, cell).Component, "CellId");
 
         [Fact]
-        public void G1_IconAndAnalysisTypeOfTheSelectedSystem()
+        public void IconAndAnalysisTypeOfTheSelectedSystem()
         {
             Assert.Contains("analysis type: \"Static\"\nicon: \"static_structural\"", bench.Do("select Static\nicon"));
             Assert.Contains("analysis type: \"Custom\"\nicon: \"\"", bench.Do("system Odd Custom Thing MELMEDEX\nselect Odd Setup\nicon"));

@@ -15,7 +15,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void E1_DeleteSolution_AsksThenRemovesSolutionAndResults()
+        public void DeleteSolution_AsksThenRemovesSolutionAndResults()
         {
             Assert.Contains("Delete [delete] (DeleteSolution)\n", bench.Do("select Static Solution\nmenu"));
 
@@ -38,7 +38,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void E2_DuplicateAllAnalyses_OnAModelOthersShare_ExportsAndImportsItBack()
+        public void DuplicateAllAnalyses_OnAModelOthersShare_ExportsAndImportsItBack()
         {
             bench.Do("set ShowBetaOptions true\nsystem Other Static Structural MELMEDEX");
             Assert.Contains("(DuplicateAllAnalyses), disabled", bench.Do("select Static Model\nmenu"));
@@ -52,7 +52,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void E3_ReleaseLicense_OnAPendingSolutionWhoseEditorRunsWithoutUI()
+        public void ReleaseLicense_OnAPendingSolutionWhoseEditorRunsWithoutUI()
         {
             bench.Do("pending Static Solution\neditor Static hidden\nselect Static Solution");
             Assert.DoesNotContain("Release License", bench.Do("menu"));
@@ -63,7 +63,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void E4_MigrateACPWorkflow_OnAnEnhancedModel()
+        public void MigrateACPWorkflow_OnAnEnhancedModel()
         {
             string menu = bench.Do("set ShowBetaOptions true\nsystem ACP Static Structural MELMEDEX enhanced\nselect ACP EnhancedModel\nmenu");
 
@@ -72,7 +72,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void E5_OpenSystemDirectory_OpensTheSystemFolderOfTheActiveDesignPoint()
+        public void OpenSystemDirectory_OpensTheSystemFolderOfTheActiveDesignPoint()
         {
             Assert.Contains("Open System Directory (Beta) [open_folder] (OpenContainingFolder)\n", bench.Do("set ShowBetaOptions true\nselect Static\nmenu"));
 
@@ -84,13 +84,13 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void E6_MonitorDcsJob_OpensTheUrlOfTheFocusedCell()
+        public void MonitorDcsJob_OpensTheUrlOfTheFocusedCell()
         {
             Assert.Equal(new[] { "OpenURL https://dcs.example/jobs/7" }, bench.Journal("press https://dcs.example/jobs/7"));
         }
 
         [Fact]
-        public void E7_TransferToDesignValidation_DuplicatesTheUpstreamAnalysisAndLinksTheOptimization()
+        public void TransferToDesignValidation_DuplicatesTheUpstreamAnalysisAndLinksTheOptimization()
         {
             bench.Do("set IsUnix false\nsystem Opt StructuralOptimization Structural MELMEDEX\nshare Static Opt\nlink Static Opt\nselect Opt Results");
             string menu = bench.Do("menu");
@@ -122,14 +122,14 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void E8_UpdateCadUnits_IsNeverShownButRunsByName()
+        public void UpdateCadUnits_IsNeverShownButRunsByName()
         {
             Assert.DoesNotContain("Update CAD Units", bench.Do("select Static Model\nmenu"));
             Assert.Equal(new[] { "UpdateCADUnitSystem Static/Model" }, bench.Journal("run UpdateCADUnitSystem"));
         }
 
         [Fact]
-        public void E9_CloseAllHiddenEditors_StopsTheHiddenOnesOnly()
+        public void CloseAllHiddenEditors_StopsTheHiddenOnesOnly()
         {
             bench.Do("set ShowBetaOptions true\nsystem Other Static Structural MELMEDEX\neditor Static hidden\neditor Other ui\nselect Static");
             Assert.Contains("Close All Hidden Mechanical Editors (Beta) (CloseAllHiddenMechanicalEditors)\n", bench.Do("menu"));

@@ -12,7 +12,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void C1_TheSolutionShowsTheSolutionProcessRows()
+        public void TheSolutionShowsTheSolutionProcessRows()
         {
             string rows = bench.Do("props");
 
@@ -26,7 +26,7 @@ namespace Melmedex.Simulation.GUI.Tests
         [InlineData("", false, false)]
         [InlineData("RSM", true, false)]
         [InlineData("DCS", false, true)]
-        public void C1_QueueShowsForRsm_ServerAndUserForDcs(string target, bool queue, bool server)
+        public void QueueShowsForRsm_ServerAndUserForDcs(string target, bool queue, bool server)
         {
             string rows = bench.Do("prop SolutionExecutionTarget " + target + "\nprops");
 
@@ -37,7 +37,7 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void C1_RemoteModeOffersTheRemoteHandlersAndKeepsAStoredOne()
+        public void RemoteModeOffersTheRemoteHandlersAndKeepsAStoredOne()
         {
             string rows = bench.Do("set RemoteSolveHandlers Cluster A,Cluster B\nprop UpdateOption Submit to Remote Solve Manager\nprop SolveProcessSetting Old Queue\nprops");
 
@@ -45,13 +45,13 @@ namespace Melmedex.Simulation.GUI.Tests
         }
 
         [Fact]
-        public void C1_ADesignAssessmentSolutionHasNoSolutionProcessRows()
+        public void ADesignAssessmentSolutionHasNoSolutionProcessRows()
         {
             Assert.DoesNotContain("Solution Process", bench.Do("system DA DesignAssessment Customizable MELMEDEX\nselect DA Solution\nprops"));
         }
 
         [Fact]
-        public void C2_TheModelShowsTheOfferedLicenses_AStoredOneNoLongerOfferedShowsAsThePreference()
+        public void TheModelShowsTheOfferedLicenses_AStoredOneNoLongerOfferedShowsAsThePreference()
         {
             string rows = bench.Do("set LicenseFeatures ent=Enterprise;pro=Pro\nselect Static Model\nprop License pro\nprops");
 
